@@ -7,6 +7,8 @@
  * Chests and Glitches count openings, not successful picks.
  */
 using System.Linq;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 using Il2CppContent.Scripts.Data_Management.Pickups;
 using Il2CppContent.UI.Menus.Glitch.Scripts;
 using Il2CppContent.UI.Menus.Glitch.Scripts.Displayer.Elements;

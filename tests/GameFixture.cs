@@ -1,0 +1,83 @@
+// Loads the mod once through the loader stand-in, as the game would, with a saved preferences
+// file, and gives each test a new run of the stand-in game and the log it wrote.
+using System.Text.Json;
+using Il2CppContent;
+using Il2CppContent.Scripts.Data_Management.Stages;
+using MelonLoader;
+using SwarmKit.Marathon;
+using SwarmKit.WaveEditor.Services;
+using SwarmKit.Waves.Models;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace SwarmKit.Marathon.Tests;
+
+public sealed class GameFixture
+{
+    public static readonly StringWriter Log = new();
+    public readonly string StartLog;
+    public readonly Dictionary<string, bool> StartValues;
+
+    public GameFixture()
+    {
+        Directory.CreateDirectory("UserData");
+        File.WriteAllText(Path.Combine("UserData", "MelonPreferences.cfg"),
+            "[SwarmKit_Marathon]\nDebugWaveMode = true\nSpreadBossAlerts = false\n");
+        Console.SetOut(Log);
+        Loader.LoadMod(typeof(MarathonMod).Assembly);
+        GameHost.Boot();
+        StartLog = Log.ToString();
+        StartValues = MelonPreferences.GetCategory("SwarmKit_Marathon").Entries
+            .OfType<MelonPreferences_Entry<bool>>().ToDictionary(e => e.Identifier, e => e.Value);
+    }
+}
+
+[CollectionDefinition("game")]
+public sealed class GameCollection : ICollectionFixture<GameFixture>
+{
+}
+
+[Collection("game")]
+public abstract class GameTest : IDisposable
+{
+    protected readonly GameFixture Fixture;
+
+    protected GameTest(GameFixture fixture)
+    {
+        Fixture = fixture;
+        GameFixture.Log.GetStringBuilder().Clear();
+    }
+
+    protected static string Log => GameFixture.Log.ToString();
+
+    protected static MelonPreferences_Entry<bool> Entry(string identifier) =>
+        MelonPreferences.GetEntry<bool>("SwarmKit_Marathon", identifier);
+
+    /// <summary>A new run of that stage, with that override file or none, one frame in.</summary>
+    protected static StageSo StartRun(string name, int duration = 1800, StageWaves waves = null, bool coop = false)
+    {
+        Directory.CreateDirectory(WaveOverrideService.OverrideDirectory);
+        string path = Path.Combine(WaveOverrideService.OverrideDirectory, name + ".waves.json");
+        if (waves == null) File.Delete(path);
+        else File.WriteAllText(path, JsonSerializer.Serialize(waves, StageWaves.JsonOptions));
+        var stage = new StageSo { name = name, stageName = name, maxMatchDuration = duration };
+        GameHost.StartRun(stage, coop);
+        Loader.Frame();
+        return stage;
+    }
+
+    /// <summary>A marathon override with these times and the given waves.</summary>
+    protected static StageWaves Marathon(int? finale, int? conclusion = null, params Wave[] waves)
+    {
+        var stage = new StageWaves { Replace = true, Bundles = { new WaveBundle { Id = 1, Waves = waves.ToList() } } };
+        if (finale != null) stage.SetExternal("marathon", new Models.MarathonData { FinaleTime = finale, ConclusionTime = conclusion });
+        return stage;
+    }
+
+    public void Dispose()
+    {
+        foreach ((string identifier, bool value) in Fixture.StartValues) Entry(identifier).Value = value;
+        if (UnityEngine.Time.timeScale != 1f) UnityEngine.Time.timeScale = 1f;
+    }
+}
