@@ -7,6 +7,7 @@ using MelonLoader;
 using SwarmKit.Marathon;
 using SwarmKit.WaveEditor.Services;
 using SwarmKit.Waves.Models;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -54,13 +55,18 @@ public abstract class GameTest : IDisposable
     protected static MelonPreferences_Entry<bool> Entry(string identifier) =>
         MelonPreferences.GetEntry<bool>("SwarmKit_Marathon", identifier);
 
-    /// <summary>A new run of that stage, with that override file or none, one frame in.</summary>
-    protected static StageSo StartRun(string name, int duration = 1800, StageWaves waves = null, bool coop = false)
+    /// <summary>
+    /// Back to the menu long enough for any hold of the last run to lapse, then a new run of that
+    /// stage with that override (a StageWaves or raw JSON) or none, one frame in.
+    /// </summary>
+    protected static StageSo StartRun(string name, int duration = 1800, object waves = null, bool coop = false)
     {
+        SceneManager.LoadScene("Menu");
+        Loader.Frame(25f);
         Directory.CreateDirectory(WaveOverrideService.OverrideDirectory);
         string path = Path.Combine(WaveOverrideService.OverrideDirectory, name + ".waves.json");
         if (waves == null) File.Delete(path);
-        else File.WriteAllText(path, JsonSerializer.Serialize(waves, StageWaves.JsonOptions));
+        else File.WriteAllText(path, waves as string ?? JsonSerializer.Serialize(waves, StageWaves.JsonOptions));
         var stage = new StageSo { name = name, stageName = name, maxMatchDuration = duration };
         GameHost.StartRun(stage, coop);
         Loader.Frame();
@@ -73,6 +79,13 @@ public abstract class GameTest : IDisposable
         var stage = new StageWaves { Replace = true, Bundles = { new WaveBundle { Id = 1, Waves = waves.ToList() } } };
         if (finale != null) stage.SetExternal("marathon", new Models.MarathonData { FinaleTime = finale, ConclusionTime = conclusion });
         return stage;
+    }
+
+    /// <summary>Frames until the run's game time reaches that second.</summary>
+    protected static void PlayUntil(float gameSeconds)
+    {
+        var timer = UnityEngine.Object.FindObjectOfType<Il2CppContent.Scripts.Zenject.Services.Timer.Scripts.TimerService>();
+        while (timer.IsRunning && timer.ElapsedTime < gameSeconds) Loader.Frame(0.5f);
     }
 
     public void Dispose()

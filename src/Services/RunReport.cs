@@ -157,7 +157,7 @@ internal static class RunReport
             // Counts by matching the enum names captured at spawn against "MiniBoss" and
             // "FinalBoss".
             lines.AppendLine(FormattableString.Invariant(
-                $"ReportBoss apparus : {Bosses.Count} ({Bosses.Count(b => b.Category == "MiniBoss")} mini-boss, {Bosses.Count(b => b.Category == "FinalBoss")} boss final) — tués : {Bosses.Count(b => b.KilledAt is not null)}"));
+                $"Boss apparus : {Bosses.Count} ({Bosses.Count(b => b.Category == "MiniBoss")} mini-boss, {Bosses.Count(b => b.Category == "FinalBoss")} boss final) — tués : {Bosses.Count(b => b.KilledAt is not null)}"));
             foreach (var b in Bosses)
                 lines.AppendLine(
                     $"  {Clock(b.At)}  {b.Tem,-12} {b.Category,-9} " +
