@@ -122,6 +122,9 @@ internal static class BossAlerts
 
     private static void Start(BossAlertWidget widget)
     {
+        // A replay can come before any game alert, so the base duration may be captured here.
+        if (_baseDuration <= 0f)
+        { _baseDuration = widget.alertDuration; }
         widget.alertDuration = _baseDuration;
         _startedAt = Time.realtimeSinceStartup;
         // The slot covers the fade-in, the display and the fade-out.

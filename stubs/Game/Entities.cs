@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's solo entities and spawners: enemies that die (OnDeathTrigger, then their
- * death end a frame later), the final boss whose death reaches Player.OnFinalBossDefeated and its
- * rewards, players who take damage and die, and the spawners that create an enemy from its template
+ * death end a frame later), the final boss whose death reaches every player's OnFinalBossDefeated
+ * (the win cinematic, then the end of the run) and its rewards, players who take damage and die, and the spawners that create an enemy from its template
  * (and show the game's own alert for a FinalBoss category).
  */
 using System.Collections;
@@ -57,9 +57,7 @@ namespace Il2CppContent.Scripts.Instances.Entities.Enemies.Inheritors.Bosses
         public override void OnDeathTrigger()
         {
             base.OnDeathTrigger();
-            var args = new DeathEventArgs(this);
-            foreach (var player in Object.FindObjectsOfType<Il2CppContent.Scripts.Instances.Entities.Allies.Players.Player>())
-                player.OnFinalBossDefeated(args);
+            Il2CppContent.Scripts.Instances.Entities.Allies.Players.Player.FinalBossDefeated(this);
         }
 
         public IEnumerator SpawnBossRewards()
@@ -87,6 +85,13 @@ namespace Il2CppContent.Scripts.Instances.Entities.Allies.Players
         {
             IsDead = true;
             Object.FindObjectOfType<TimerService>()?.EndGame();
+        }
+
+        /// <summary>Every player hears of a final boss's death.</summary>
+        internal static void FinalBossDefeated(Enemy boss)
+        {
+            var args = new DeathEventArgs(boss);
+            foreach (Player player in Object.FindObjectsOfType<Player>()) player.OnFinalBossDefeated(args);
         }
 
         public void OnFinalBossDefeated(DeathEventArgs deathEventArgs)

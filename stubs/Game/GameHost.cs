@@ -1,6 +1,6 @@
 /*
- * Stand-in for what the game itself builds from its assets: its data and localization at boot,
- * and a run's scene (services, menus, widgets, the local player and the spawner, solo or co-op)
+ * Stand-in for what the game itself builds from its assets: its data, localization and HUD (the
+ * boss alert widget, kept across scenes) at boot, and a run's scene (services, menus, widgets, the local player and the spawner, solo or co-op)
  * when a stage starts. The example and the tests call it as the player's actions would.
  */
 using Il2CppContent.Scripts.Data_Management.Pickups;
@@ -35,11 +35,13 @@ namespace Il2CppContent
 {
     public static class GameHost
     {
-        /// <summary>The game starts: its enemy templates and language source load, then its menu scene.</summary>
+        /// <summary>The game starts: its enemy templates, language source and HUD load, then its menu scene.</summary>
         public static void Boot()
         {
             if (Resources.FindObjectsOfTypeAll<EnemyTemSo>().Length == 0) EnemyTemSo.LoadAll();
             if (LocalizationManager.Sources.Count == 0) LocalizationManager.Sources.Add(new LanguageSourceData("English", "French"));
+            if (Object.FindObjectOfType<BossAlertWidget>() == null)
+                Object.DontDestroyOnLoad(new GameObject("Alertes").AddComponent<BossAlertWidget>().gameObject);
             SceneManager.LoadScene("Menu");
         }
 
@@ -54,7 +56,6 @@ namespace Il2CppContent
             systems.AddComponent<PickupSpawner>();
             systems.AddComponent<RunStats>();
             systems.AddComponent<PauseMenu>();
-            systems.AddComponent<BossAlertWidget>();
             var ui = systems.AddComponent<InGameUISystem>();
             ui.LevelUpMenuController = systems.AddComponent<LevelUpMenuController>();
             LevelUpMenu menu = ui.LevelUpMenuController.menu = systems.AddComponent<LevelUpMenu>();

@@ -1,8 +1,8 @@
 /*
  * Stand-in for the game's co-op layer (Il2CppMultiplayer): the room manager, the co-op game system
  * whose victory command leads to the victory RPC and the end of the run, co-op players, and the
- * co-op bosses. A co-op final boss's death leads, on the server, to CmdGameVictory, then to its
- * victory menu. The other calls exist for the co-op probe and do nothing here.
+ * co-op bosses. A co-op final boss's death reaches every player's OnFinalBossDefeated, as a solo
+ * one does, then, on the server, CmdGameVictory, then its victory menu. The other calls exist for the co-op probe and do nothing here.
  */
 using System.Collections;
 using Il2CppContent.Scripts.Data_Management.Pickups;
@@ -85,6 +85,7 @@ namespace Il2CppMultiplayer.Scripts.Instances.Enemies
         public override void OnDeathTrigger()
         {
             base.OnDeathTrigger();
+            Player.FinalBossDefeated(this);
             if (NetworkServer.active) Object.FindObjectOfType<GameSystemCoop>()?.CmdGameVictory();
             DisplayVictoryMenu();
         }
