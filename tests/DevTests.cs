@@ -18,8 +18,6 @@ public sealed class DevTests : GameTest
 {
     public DevTests(GameFixture fixture) : base(fixture) { }
 
-    private static int Count(string text) => Log.Split(text).Length - 1;
-
     private static InGameUISystem Ui => Object.FindObjectOfType<InGameUISystem>();
 
     [Fact]

@@ -23,8 +23,6 @@ public sealed class EndTests : GameTest
 
     private static string Alert => Object.FindObjectOfType<BossAlertWidget>().bossName;
 
-    private static int Count(string text) => Log.Split(text).Length - 1;
-
     [Fact]
     public void SoloGuard_HoldsEarlyFinalBossDeath_SpawnsRewardsOnce_ThenWinsAfterConclusion()
     {

@@ -52,6 +52,8 @@ public abstract class GameTest : IDisposable
 
     protected static string Log => GameFixture.Log.ToString();
 
+    protected static int Count(string text) => Log.Split(text).Length - 1;
+
     protected static MelonPreferences_Entry<bool> Entry(string identifier) =>
         MelonPreferences.GetEntry<bool>("SwarmKit_Marathon", identifier);
 

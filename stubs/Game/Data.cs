@@ -73,7 +73,6 @@ namespace Il2CppContent.Scripts.Data_Management.Cinematics
     {
         public enum CinematicType
         {
-            Intro,
             HistoryGameWin,
         }
     }
