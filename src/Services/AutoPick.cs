@@ -7,8 +7,6 @@
  * Chests and Glitches count openings, not successful picks.
  */
 using System.Linq;
-using Object = UnityEngine.Object;
-using Random = UnityEngine.Random;
 using Il2CppContent.Scripts.Data_Management.Pickups;
 using Il2CppContent.UI.Menus.Glitch.Scripts;
 using Il2CppContent.UI.Menus.Glitch.Scripts.Displayer.Elements;
@@ -20,6 +18,8 @@ using SwarmKit.Marathon.Models;
 using SwarmKit.Services;
 using UnityEngine;
 using UnityEngine.UI;
+using Object = UnityEngine.Object;
+using Random = UnityEngine.Random;
 
 namespace SwarmKit.Marathon.Services
 {
