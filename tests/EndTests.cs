@@ -186,6 +186,14 @@ public sealed class EndTests : GameTest
         GameHost.Spawn("Nessla");
         Assert.Equal("Nessla", Alert);
         Assert.Equal(queued, Count("mise en file"));
+
+        Entry("SpreadBossAlerts").Value = true;
+        Object.Destroy(Object.FindObjectOfType<BossAlertWidget>().gameObject);
+        GameHost.Boot();
+        StartRun("Arene", waves: Marathon(600));
+        GameHost.Spawn("Yowlar");
+        Loader.Run(1.6f);
+        Assert.Equal("Yowlar", Alert);
     }
 
     [Fact]

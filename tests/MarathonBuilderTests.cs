@@ -71,6 +71,10 @@ public sealed class MarathonBuilderTests
         string Json(StageWaves s) => JsonSerializer.Serialize(s, StageWaves.JsonOptions);
         Assert.Equal(Json(built), Json(MarathonBuilder.Build(Source(), Short())));
         Assert.NotEqual(Json(built), Json(MarathonBuilder.Build(Source(), Short(seed: 4))));
+
+        MarathonOptions chaos = Short();
+        chaos.ChaosFromMinutes = 3;
+        Assert.Equal("Yowlar", Rounds(MarathonBuilder.Build(Source(), chaos)).Single(x => x.At == 180 && x.Round.XpDrops == MarathonBuilder.BossXpFinal).Round.Tem);
     }
 
     [Fact]

@@ -168,9 +168,10 @@ internal static class BossAlerts
             { continue; }
 
             Alerted.Add(enemy.GetInstanceID());
-            // Passing true also finds an inactive widget, for a final boss that spawns before any
-            // game alert.
-            _widget ??= UnityEngine.Object.FindObjectOfType<BossAlertWidget>(true);
+            // A missing or destroyed widget is searched again. Passing true also finds an inactive
+            // widget, for a final boss that spawns before any game alert.
+            if (!_widget)
+            { _widget = UnityEngine.Object.FindObjectOfType<BossAlertWidget>(true); }
             if (_widget == null)
             { Log($"widget introuvable : « {name} » sans alerte."); continue; }
             Enqueue(new BossAlertEntry(null, enemy, name));

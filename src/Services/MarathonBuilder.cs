@@ -435,7 +435,7 @@ public static class MarathonBuilder
             // A final boss closes each round that ends before Total.
             var at = (round + step) * 60;
             if (at < p.Total)
-                AddBoss(p.Waves, at, (at > _chaosSec ? openRotation : openers)[m++ % openRotation.Count],
+                AddBoss(p.Waves, at, (at >= _chaosSec ? openRotation : openers)[m++ % openRotation.Count],
                     1, true, glitches: GlitchesAt(at, o), xp: BossXpFinal);
         }
 
