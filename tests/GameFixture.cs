@@ -79,7 +79,7 @@ public abstract class GameTest : IDisposable
     protected static StageWaves Marathon(int? finale, int? conclusion = null, params Wave[] waves)
     {
         var stage = new StageWaves { Replace = true, Bundles = { new WaveBundle { Id = 1, Waves = waves.ToList() } } };
-        if (finale != null) stage.SetExternal("marathon", new Models.MarathonData { FinaleTime = finale, ConclusionTime = conclusion });
+        if (finale != null) stage.SetExternal(Models.MarathonData.Key, new Models.MarathonData { FinaleTime = finale, ConclusionTime = conclusion });
         return stage;
     }
 

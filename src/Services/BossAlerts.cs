@@ -53,8 +53,7 @@ internal static class BossAlerts
     private static int _logged;
 
     // Boss de fin dont l'apparition reçoit une alerte s'il n'en a pas déjà eu une.
-    private static readonly HashSet<string> Finals = new(StringComparer.OrdinalIgnoreCase)
-    { "Gharunder", "Aohi", "Oceara", "Yowlar", "Nessla", "Tyranak", "Volgon", "Galios", "GaliosUmbra" };
+    private static readonly HashSet<string> Finals = new(MarathonBuilder.FinalBosses, StringComparer.OrdinalIgnoreCase);
 
     internal static void Reset()
     {

@@ -497,7 +497,7 @@ public static class MarathonBuilder
         var stage = new StageWaves { Replace = true };
         stage.Bundles.Add(bundle);
         // ConclusionTime is 20 s after the last boss, on the paced clock.
-        stage.SetExternal("marathon", new MarathonData
+        stage.SetExternal(MarathonData.Key, new MarathonData
         {
             FinaleTime = (int)Math.Round(p.Total / pace),
             ConclusionTime = (int)Math.Round((p.Total + 2 * p.StageGap + 20) / pace),

@@ -13,5 +13,5 @@ namespace SwarmKit.Marathon.Services;
 internal static class MarathonState
 {
     internal static MarathonData? Marathon(this OverrideState? state) =>
-        state?.External("marathon", MarathonData.Read);
+        state?.External(MarathonData.Key, MarathonData.Read);
 }

@@ -37,7 +37,7 @@ internal static class MarathonGuard
     /// Sets both the length of the hold window and how long a recorded death keeps a boss out of
     /// the count of survivors.
     /// </summary>
-    private const float SuppressSeconds = 20f;
+    internal const float SuppressSeconds = 20f;
 
     /// <summary>
     /// Maps the native pointer of each dead final boss to the real time of its death. Nothing in
@@ -88,7 +88,7 @@ internal static class MarathonGuard
 
             // A Galios death never gives victory and forces pending to 0, so the Umbra check is
             // skipped for it.
-            var galios = boss.Tem?.temEnum.ToString() == "Galios";
+            var galios = FinaleTracker.IsBaseGalios(boss.Tem?.temEnum.ToString());
             if (galios)
             {
                 FinaleTracker.GaliosDied();

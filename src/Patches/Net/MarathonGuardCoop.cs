@@ -93,7 +93,7 @@ internal static class MarathonGuardCoop
             {
                 // Each held death restarts a 20-second window of real time, and a later held death
                 // replaces the stored boss.
-                MarathonGuard.SuppressEndUntil = real + 20f;
+                MarathonGuard.SuppressEndUntil = real + MarathonGuard.SuppressSeconds;
                 HeldBoss = __instance;
             }
 
