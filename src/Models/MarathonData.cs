@@ -42,7 +42,7 @@ public sealed class MarathonData
     /// Lecture, avec repli sur les anciens champs racine ; un bloc marathon
     /// malformé donne null.
     /// </summary>
-    public static MarathonData? Read(SwarmKit.Waves.Models.StageWaves stage)
+    public static MarathonData? Read(StageWaves stage)
     {
         try
         {
@@ -86,7 +86,7 @@ public sealed class MarathonData
     /// les champs abandonnés, et renvoie un récapitulatif à verser dans le
     /// journal de la console.
     /// </summary>
-    public static List<string> Migrate(SwarmKit.Waves.Models.StageWaves stage)
+    public static List<string> Migrate(StageWaves stage)
     {
         var lines = new List<string>();
         // Without unknown fields there is nothing old to move or drop.
@@ -136,8 +136,8 @@ public sealed class MarathonData
     /// Vérifie : externalData.marathon lisible, anciens champs à migrer,
     /// finaleTime présent et ordre des temps.
     /// </summary>
-    public static void Validate(string stageName, SwarmKit.Waves.Models.StageWaves stage,
-        SwarmKit.Waves.Models.ValidationResult result)
+    public static void Validate(string stageName, StageWaves stage,
+        ValidationResult result)
     {
         try
         {
@@ -189,7 +189,7 @@ public sealed class MarathonData
     /// When nothing matches, FirstOrDefault yields a default pair whose Key is null, and the
     /// pattern turns that into null.
     /// </summary>
-    private static JsonElement? Legacy(SwarmKit.Waves.Models.StageWaves stage, string key) =>
+    private static JsonElement? Legacy(StageWaves stage, string key) =>
         stage.Unknown?.FirstOrDefault(
             p => string.Equals(p.Key, key, StringComparison.OrdinalIgnoreCase)) is { Key: not null } pair
             ? pair.Value
@@ -199,7 +199,7 @@ public sealed class MarathonData
     /// Non-number values and numbers that are not whole int32 values, such as "3600" or 3600.5,
     /// give null.
     /// </summary>
-    private static int? LegacyInt(SwarmKit.Waves.Models.StageWaves stage, string key) =>
+    private static int? LegacyInt(StageWaves stage, string key) =>
         Legacy(stage, key) is { ValueKind: JsonValueKind.Number } v && v.TryGetInt32(out var i)
             ? i
             : null;

@@ -269,7 +269,7 @@ public static class MarathonBuilder
         var plan = new Plan
         {
             O = o,
-            Hp = SwarmKit.Marathon.Models.MarathonRoster.Generic.ToDictionary(
+            Hp = MarathonRoster.Generic.ToDictionary(
                 r => r.Tem, r => r.Hp, StringComparer.OrdinalIgnoreCase),
             Lap = lap, Step = step, Period = lap[^1].StartTime + step, Total = total,
             StageGap = stageGap,
@@ -284,7 +284,7 @@ public static class MarathonBuilder
         if (plan.Lap.Count == 0) return null;
         // A seed of 0 turns the swap off.
         _remap = o.ShuffleSeed != 0 ? BuildRemap(plan.Lap, plan.Hp, o.ShuffleSeed) : null;
-        _chaosSec = System.Math.Clamp(o.ChaosFromMinutes * 60, 0, total / 2);
+        _chaosSec = Math.Clamp(o.ChaosFromMinutes * 60, 0, total / 2);
         return plan;
     }
 
@@ -347,7 +347,7 @@ public static class MarathonBuilder
         var inLap = new HashSet<string>(
             p.Lap.SelectMany(w => w.Rounds.Cast<WaveElement>().Concat(w.Summoners))
                 .Select(e => e.Tem), StringComparer.OrdinalIgnoreCase);
-        var roster = SwarmKit.Marathon.Models.MarathonRoster.Generic
+        var roster = MarathonRoster.Generic
             .Where(r => o.AllEnemies && !inLap.Contains(r.Tem) && (o.KeepStrong || !p.Strong(r.Tem))).ToList();
         var from = _chaosSec;
         // Extras are placed between the chaos start and 90% of Total.
@@ -501,7 +501,7 @@ public static class MarathonBuilder
         {
             FinaleTime = (int)Math.Round(p.Total / pace),
             ConclusionTime = (int)Math.Round((p.Total + 2 * p.StageGap + 20) / pace),
-            RushStart = o.RushStart == int.MaxValue ? (int?)null : (int)Math.Round(o.RushStart / pace),
+            RushStart = o.RushStart == int.MaxValue ? null : (int)Math.Round(o.RushStart / pace),
         });
         return stage;
     }
