@@ -95,12 +95,12 @@ public sealed class MarathonOptions
             // one keeps a boss landing exactly on the end from counting. For example, with 60
             // minutes and a boss every 15, 59 / 15 = 3, and 3 × 15 = 45 minutes. A FinalBossEvery
             // of zero or less is treated as 1.
-            var iterations = (Minutes - 1) / Math.Max(1, FinalBossEvery)
+            var lastBossMinute = (Minutes - 1) / Math.Max(1, FinalBossEvery)
                                           * Math.Max(1, FinalBossEvery);
             // For example, 45 minutes becomes 2700 s. With Minutes 15 and FinalBossEvery 15, 14 /
             // 15 = 0, so the result is int.MaxValue and no rush starts. Minutes of 1 or less also
             // give int.MaxValue.
-            return iterations <= 0 ? int.MaxValue : iterations * 60;
+            return lastBossMinute <= 0 ? int.MaxValue : lastBossMinute * 60;
         }
     }
 

@@ -66,7 +66,7 @@ public static class MarathonBuilder
     };
 
     /// <summary>
-    /// Set in CreatePlan to ChaosFromMinutes * 60, clamped to [0, Total / 2]. Rm, IntroduceExtras
+    /// Set in CreatePlan to ChaosFromMinutes * 60, clamped to [0, Total / 2]. Remap, IntroduceExtras
     /// and ScheduleBosses all read it as the chaos start.
     /// </summary>
     static int _chaosSec;
@@ -90,7 +90,7 @@ public static class MarathonBuilder
             .Where(hp.ContainsKey).OrderBy(t => hp[t]).ThenBy(t => t,
                 StringComparer.Ordinal)
             .ToList();
-        // Names not in hp, and a last group holding a single name, get no entry, so Rm leaves them
+        // Names not in hp, and a last group holding a single name, get no entry, so Remap leaves them
         // unchanged.
         var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         // слабые (<100 ХП) и сильные переставляются только между собой
@@ -114,7 +114,7 @@ public static class MarathonBuilder
     /// <summary>
     /// Swaps a name only at or after the chaos second and only when a remap was built.
     /// </summary>
-    static string Rm(string tem, int t) => _remap == null ? tem
+    static string Remap(string tem, int t) => _remap == null ? tem
         : (t >= _chaosSec && _remap.TryGetValue(tem, out var p) ? p : tem);
 
     /// <summary>Роль волны — по сдвигу: нарастающее распределение по
@@ -157,7 +157,7 @@ public static class MarathonBuilder
             StartTime = t,
             Rounds = w.Rounds.Select(r => new RoundElement
             {
-                Tem = Rm(r.Tem, t), Units = Units(r.Units, r.Repetitions, t, o), Repetitions = r.Repetitions,
+                Tem = Remap(r.Tem, t), Units = Units(r.Units, r.Repetitions, t, o), Repetitions = r.Repetitions,
                 TimeRate = r.TimeRate, Delay = r.Delay, Active = r.Active,
                 IsExtra = r.IsExtra,
                 Powerful = o.Powerful
@@ -165,7 +165,7 @@ public static class MarathonBuilder
             }).ToList(),
             Summoners = w.Summoners.Select(s => new SummonerElement
             {
-                Tem = Rm(s.Tem, t), Units = Units(s.Units, 1, t, o), Form = s.Form,
+                Tem = Remap(s.Tem, t), Units = Units(s.Units, 1, t, o), Form = s.Form,
                 Radius = s.Radius, Angle = s.Angle, Distance = s.Distance,
                 Duration = s.Duration, SpeedMultiplier = s.SpeedMultiplier, Delay = s.Delay,
                 Active = s.Active,
@@ -268,7 +268,7 @@ public static class MarathonBuilder
         // ХП всех врагов ростера
         var plan = new Plan
         {
-            O = o,
+            Options = o,
             Hp = MarathonRoster.Generic.ToDictionary(
                 r => r.Tem, r => r.Hp, StringComparer.OrdinalIgnoreCase),
             Lap = lap, Step = step, Period = lap[^1].StartTime + step, Total = total,
@@ -293,7 +293,7 @@ public static class MarathonBuilder
     /// </summary>
     sealed class Plan
     {
-        public MarathonOptions O { get; init; } = new();
+        public MarathonOptions Options { get; init; } = new();
         public Dictionary<string, int> Hp { get; init; } = new();
         public List<Wave> Lap { get; set; } = new();
         public int Step { get; init; }
@@ -304,7 +304,7 @@ public static class MarathonBuilder
         /// <summary>
         /// Names missing from the roster are never strong.
         /// </summary>
-        public bool Strong(string tem) => Hp.TryGetValue(tem, out var h) && h >= O.StrongHp;
+        public bool Strong(string tem) => Hp.TryGetValue(tem, out var h) && h >= Options.StrongHp;
         public List<string> OwnMinis { get; init; } = new();
         public List<string> OwnFinals { get; init; } = new();
         public List<Wave> Waves { get; set; } = new();
@@ -315,7 +315,7 @@ public static class MarathonBuilder
     /// умножается на RushFactor.</summary>
     static void LoopStage(Plan p)
     {
-        var o = p.O;
+        var o = p.Options;
         // Example: density 2, StrongFactor 1.6, RushFactor 1.5 give strong 3, rush 3 and rush
         // strong 5 (4.5 rounded away from zero). Strong density never falls below normal density.
         var density = Math.Max(1, o.Density);
@@ -343,7 +343,7 @@ public static class MarathonBuilder
     /// Строй берётся у волны круга, идущей в это время.</summary>
     static void IntroduceExtras(Plan p)
     {
-        var o = p.O;
+        var o = p.Options;
         var inLap = new HashSet<string>(
             p.Lap.SelectMany(w => w.Rounds.Cast<WaveElement>().Concat(w.Summoners))
                 .Select(e => e.Tem), StringComparer.OrdinalIgnoreCase);
@@ -385,32 +385,32 @@ public static class MarathonBuilder
 
     static void ScheduleBosses(Plan p)
     {
-        var o = p.O;
+        var o = p.Options;
         // The level's own mini bosses lead the rotation, then the shared list, without duplicates.
         var rotation = p.OwnMinis.Concat(MiniBosses).Distinct().ToList();
         // после начала хаоса — порядок, сдвинутый от ShuffleSeed
         var rushRotation = Rotate(p.OwnMinis, o.ShuffleSeed).Concat(
             Rotate(MiniBosses.Except(p.OwnMinis).ToList(), o.ShuffleSeed)).Distinct().ToList();
-        var ownOpeners = new HashSet<string>(FinaleOpeners, StringComparer.OrdinalIgnoreCase);
+        var allOpeners = new HashSet<string>(FinaleOpeners, StringComparer.OrdinalIgnoreCase);
         // The level's own finals that are also openers lead the opener order.
-        var openFinals = p.OwnFinals.Where(ownOpeners.Contains).ToList();
+        var openFinals = p.OwnFinals.Where(allOpeners.Contains).ToList();
         // все финалы-открыватели, даже если уровень-источник их не содержит
         var openers = openFinals.Concat(FinaleOpeners).Distinct().ToList();
         var openRotation = Rotate(openFinals, o.ShuffleSeed).Concat(
             Rotate(FinaleOpeners.Except(openFinals).ToList(), o.ShuffleSeed)).Distinct().ToList();
         var n = 0;
         var m = 0;
-        // mills is the number of mini-boss slots between finals. FinalBossEvery 10 and
+        // minisPerRound is the number of mini-boss slots between finals. FinalBossEvery 10 and
         // MiniBossEvery 3 give (10 - 1) / 3 = 3 minis, at minutes 3, 6 and 9, then a final at 10.
         var step = Math.Max(1, o.FinalBossEvery);
         var every = Math.Max(1, o.MiniBossEvery);
         // мини-боссы между финальными: каждые MiniBossEvery минут до следующего финала
-        var mills = (step - 1) / every;
+        var minisPerRound = (step - 1) / every;
         // round counts minutes.
         for (var round = 0; round * 60 < p.Total; round += step)
         {
             var inRound = new List<string>();
-            for (var part = 1; part <= mills; part++)
+            for (var part = 1; part <= minisPerRound; part++)
             {
                 var mt = (round + part * every) * 60;
                 // Regular minis stop at Total or RushStart; the rush has its own loop below.
@@ -418,7 +418,7 @@ public static class MarathonBuilder
                 // The last slot of a round with at least two slots brings back the round's last
                 // two minis, topped up from the rotation if fewer. Duo bosses are not added to
                 // inRound.
-                var duo = o.MiniBossDuo && mills >= 2 && part == mills;
+                var duo = o.MiniBossDuo && minisPerRound >= 2 && part == minisPerRound;
                 var bosses = duo ? inRound.TakeLast(2).ToList() : new List<string>();
                 while (bosses.Count < (duo ? 2 : 1))
                 {
@@ -467,7 +467,7 @@ public static class MarathonBuilder
     /// кап силовых, шаговое усиление врагов и данные марафона.</summary>
     static StageWaves Finish(Plan p, int bundleId)
     {
-        var o = p.O;
+        var o = p.Options;
         // Pace of at least 1 compresses time: pace 1.5 moves a start of 90 to 60. The grid and
         // marathon times are divided by pace the same way.
         var pace = Math.Max(1f, o.Pace);
