@@ -25,9 +25,9 @@ internal static class MarathonTexts
 
     /// <summary>
     /// Keyed by preference entry identifier. Each tuple gives the French display name, then the
-    /// English display name, then the description shown for that entry.
+    /// English display name, then the English description (the French one is the entry's own).
     /// </summary>
-    private static readonly Dictionary<string, (string DisplayNameFr, string DisplayName, string Description)> Entries = new()
+    private static readonly Dictionary<string, (string Name, string EnglishName, string EnglishDescription)> Entries = new()
     {
         ["DebugWaveMode"] = ("Mode debug des vagues", "Debug wave mode",
             "Wave debug mode: the player is invincible (solo)."),

@@ -56,7 +56,7 @@ internal static class RunReport
     /// <summary>
     /// AutoPick counters at Begin, so the report shows only what this run added.
     /// </summary>
-    private static int _autoAtStart;
+    private static int _menusAtStart;
     private static int _chestsAtStart;
 
     internal static void Begin(StageSo? stage)
@@ -69,7 +69,7 @@ internal static class RunReport
         _last = 0f;
         _diedAt = null;
         _victory = false;
-        _autoAtStart = AutoPick.Menus;
+        _menusAtStart = AutoPick.Menus;
         _chestsAtStart = AutoPick.Chests;
     }
 
@@ -171,7 +171,7 @@ internal static class RunReport
             // counts are raw totals, not differences from Begin.
             if (AutoPick.Enabled?.Value ?? false)
                 lines.AppendLine(
-                    $"Récompenses : {AutoPick.Menus - _autoAtStart} menu(s) de niveau, " +
+                    $"Récompenses : {AutoPick.Menus - _menusAtStart} menu(s) de niveau, " +
                     $"{AutoPick.Glitches} choix de glitch et {AutoPick.Chests - _chestsAtStart} " +
                     $"coffre(s) traités automatiquement" +
                     (AutoPick.Stuck > 0 ? $", {AutoPick.Stuck} coincé(s)" : ""));
